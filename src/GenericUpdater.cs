@@ -210,7 +210,7 @@ namespace TorleBex
             }
 
             if (st == null) result.UpdateResult = UpdateResult.NO_STATUS;
-            if (!result.GotInstallerBytes) result.UpdateResult = UpdateResult.COULD_NOT_DOWNLOAD;
+            else if (!result.GotInstallerBytes) result.UpdateResult = UpdateResult.COULD_NOT_DOWNLOAD;
 
             if(result.UpdateResult != UpdateResult.UNKNOWN)
             {
