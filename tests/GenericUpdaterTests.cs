@@ -22,7 +22,7 @@ namespace Security.Tests
         const string App = "bdf8b32e-82fa-41d2-abc5-5f343ed6e0d0"; // one of the uuids whose installed version Postprocess records
         const string Other = "0f3e9a2c-5d41-4b8e-a6c7-2e9d1b7f4a10";
         const string ZwCAD = "Software/ZWSOFT/ZWCAD/2098";
-        static readonly string[] TestKeys = { "Software/Microsoft/Office/98.0", "Software/Microsoft/Office/99.0", "Software/Microsoft/Office/Test", ZwCAD, "Software/Brimeto/TestApp", "Software/Brimeto/OtherTestApp" };
+        static readonly string[] TestKeys = { "Software/Microsoft/Office/98.0", "Software/Microsoft/Office/99.0", "Software/Microsoft/Office/Test", ZwCAD, "Software/Brimeto/TestApp" };
         static readonly string[] TestPlugins = { "TestPresent", "TestMissing", "TestNoDll", "TestPlugin" };
         static readonly JObject Installable = new JObject { ["version"] = "2.0", ["installer"] = "installers/Installer.exe" };
 
