@@ -46,7 +46,7 @@ namespace TorleBex
             var optionKey = "{0}/{1}/Excel/Options";
             using (RegistryKey officeKey = RegistryHelper.GetRegistryKey(subkey))
             {
-                foreach(var officeVersion in officeKey.GetSubKeyNames())
+                foreach(var officeVersion in officeKey?.GetSubKeyNames() ?? new String[0])
                 {
                     Double number;
                     try
@@ -69,7 +69,7 @@ namespace TorleBex
                     using (RegistryKey subKey = RegistryHelper.GetRegistryKey(String.Format(optionKey, subkey, officeVersion), configure))
                     {
                         var defaultUserTemplates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Custom Templates");
-                        if (subKey.GetValueNames().Contains("PersonalTemplates"))
+                        if (subKey != null && subKey.GetValueNames().Contains("PersonalTemplates"))
                         {
                             defaultUserTemplates = (String)subKey.GetValue("PersonalTemplates");
                         }
@@ -89,12 +89,14 @@ namespace TorleBex
 
         private static async Task PreprocessOfficeTemplate(string uuid, LicenseManager lm, string latest, string templateUri)
         {
-            WebClient wc = new WebClient();
-            Uri uri = new Uri(templateUri);
-            String filename = uri.Segments.Last();
-            foreach(var tpls in GetOfficeTemplateLocations(true, true))
+            using (WebClient wc = new WebClient())
             {
-                await wc.DownloadFileTaskAsync(templateUri, Path.Combine(tpls, filename));
+                Uri uri = new Uri(templateUri);
+                String filename = uri.Segments.Last();
+                foreach(var tpls in GetOfficeTemplateLocations(true, true))
+                {
+                    await wc.DownloadFileTaskAsync(templateUri, Path.Combine(tpls, filename));
+                }
             }
         }
 
@@ -153,10 +155,13 @@ namespace TorleBex
                         {
                             continue;
                         }
+                        subsubRegistryKey.Close();
                         Tuple<string, string,string> zwVersion = new Tuple<string, string, string>(subRegistryName, subsubRegistryName, $"{path}/{subRegistryName}/{subsubRegistryName}");
                         zwcadVersions.Add(zwVersion);
                     }
+                    subRegistryKey.Close();
                 }
+                baseRegistryKey.Close();
             }
 
             return zwcadVersions;
@@ -178,13 +183,15 @@ namespace TorleBex
                 foreach (var zwv in zwVersions)
                 {
                     var key = $"{zwv.Item3}/Applications/{name}";
-                    var reg = RegistryHelper.GetRegistryKey(key, true);
-                    var loader = Path.Combine(dir, @"Contents", @"Windows", $"zwcad{zwv.Item1}", dll);
-                    if(!File.Exists(loader)) continue;
-                    reg.SetValue("LOADCTRLS", 2, RegistryValueKind.DWord);
-                    reg.SetValue("MANAGED", 1, RegistryValueKind.DWord);
-                    reg.SetValue("DESCRIPTION", description, RegistryValueKind.String);
-                    reg.SetValue("LOADER", loader, RegistryValueKind.String);
+                    using (var reg = RegistryHelper.GetRegistryKey(key, true))
+                    {
+                        var loader = Path.Combine(dir, @"Contents", @"Windows", $"zwcad{zwv.Item1}", dll);
+                        if(!File.Exists(loader)) continue;
+                        reg.SetValue("LOADCTRLS", 2, RegistryValueKind.DWord);
+                        reg.SetValue("MANAGED", 1, RegistryValueKind.DWord);
+                        reg.SetValue("DESCRIPTION", description, RegistryValueKind.String);
+                        reg.SetValue("LOADER", loader, RegistryValueKind.String);
+                    }
                 }
             }
         }
@@ -203,8 +210,8 @@ namespace TorleBex
                 jsonApp = st.applications[uuid] as JObject;
                 result.ExecName = lm.ExecName;
 
-                result.InstallerBytes = await lm.GetInstallerBytes();
                 latest = await lm.LatestVersion();
+                result.InstallerBytes = await lm.GetInstallerBytes();
             }catch
             {
             }
@@ -267,7 +274,7 @@ namespace TorleBex
                     {
                     }
                         
-                    if(!runResult.HasValue)
+                    if(runResult != 0)
                     {
                         if(!String.IsNullOrWhiteSpace(result.InstallerPath))
                         {

@@ -74,12 +74,15 @@ namespace Security.Tests
         [Fact]
         public void OfficeTemplateLocationsAreReadConfiguredAndTrusted()
         {
+            Registry.CurrentUser.DeleteSubKey(@"Software\Microsoft\Office", false);
+            Assert.Empty(GetOfficeTemplateLocations(true, true));
             var personal = NewDir();
             RegistryHelper.GetRegistryKey("Software/Microsoft/Office/98.0/Excel/Options", true).SetValue("PersonalTemplates", personal);
             RegistryHelper.GetRegistryKey("Software/Microsoft/Office/99.0", true).Close();
             RegistryHelper.GetRegistryKey("Software/Microsoft/Office/Test", true).Close();
             var defaultDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Custom Templates");
             if (!Directory.Exists(defaultDir)) dirs.Add(defaultDir);
+            Assert.Contains(defaultDir, GetOfficeTemplateLocations());
 
             var locations = GetOfficeTemplateLocations(true, true);
 
