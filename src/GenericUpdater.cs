@@ -48,12 +48,11 @@ namespace TorleBex
             {
                 foreach(var officeVersion in officeKey?.GetSubKeyNames() ?? new String[0])
                 {
-                    Double number;
                     try
                     {
-                        number = Double.Parse(officeVersion);
+                        Double.Parse(officeVersion);
                     }
-                    catch(Exception ex)
+                    catch
                     {
                         continue;
                     }
