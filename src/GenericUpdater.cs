@@ -41,10 +41,10 @@ namespace TorleBex
         public static IEnumerable<string> GetOfficeTemplateLocations(bool configure = false, bool trustedLocations = false)
         {
             HashSet<string> dirs = new HashSet<string>();
-            var subkey = "Software/Microsoft/Office";
+            var officePath = "Software/Microsoft/Office";
             var trustKey = "{0}/{1}/Excel/Security/Trusted Locations";
             var optionKey = "{0}/{1}/Excel/Options";
-            using (RegistryKey officeKey = RegistryHelper.GetRegistryKey(subkey))
+            using (RegistryKey officeKey = RegistryHelper.GetRegistryKey(officePath))
             {
                 foreach(var officeVersion in officeKey?.GetSubKeyNames() ?? new String[0])
                 {
@@ -59,13 +59,13 @@ namespace TorleBex
 
                     if(trustedLocations)
                     {
-                        using(RegistryKey trust = RegistryHelper.GetRegistryKey(String.Format(trustKey, subkey, officeVersion), true))
+                        using(RegistryKey trust = RegistryHelper.GetRegistryKey(String.Format(trustKey, officePath, officeVersion), true))
                         {
                             trust.SetValue("AllowNetworkLocations", 1, RegistryValueKind.DWord);
                         }
                     }
 
-                    using (RegistryKey subKey = RegistryHelper.GetRegistryKey(String.Format(optionKey, subkey, officeVersion), configure))
+                    using (RegistryKey subKey = RegistryHelper.GetRegistryKey(String.Format(optionKey, officePath, officeVersion), configure))
                     {
                         var defaultUserTemplates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Custom Templates");
                         if (subKey != null && subKey.GetValueNames().Contains("PersonalTemplates"))
@@ -92,9 +92,9 @@ namespace TorleBex
             {
                 Uri uri = new Uri(templateUri);
                 String filename = uri.Segments.Last();
-                foreach(var tpls in GetOfficeTemplateLocations(true, true))
+                foreach(var templateDir in GetOfficeTemplateLocations(true, true))
                 {
-                    await wc.DownloadFileTaskAsync(templateUri, Path.Combine(tpls, filename));
+                    await wc.DownloadFileTaskAsync(templateUri, Path.Combine(templateDir, filename));
                 }
             }
         }
@@ -174,10 +174,10 @@ namespace TorleBex
             if(jsonApp.ContainsKey("full_name")) description = (String)jsonApp["full_name"];
             foreach(JToken tok in ((JArray) jsonApp["zwcad_plugins"]))
             {
-                var zwpjo = tok as JObject;
-                if(zwpjo == null || new String[] { "name", "dll" }.Any(x => !zwpjo.ContainsKey(x))) continue;
-                var name = (String)zwpjo["name"];
-                var dll = (String)zwpjo["dll"];
+                var plugin = tok as JObject;
+                if(plugin == null || new String[] { "name", "dll" }.Any(x => !plugin.ContainsKey(x))) continue;
+                var name = (String)plugin["name"];
+                var dll = (String)plugin["dll"];
 
                 foreach (var zwv in zwVersions)
                 {
