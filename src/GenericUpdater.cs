@@ -172,7 +172,7 @@ namespace TorleBex
             var zwVersions = GetZwCADVersions();
             String description = "";
             if(jsonApp.ContainsKey("full_name")) description = (String)jsonApp["full_name"];
-            foreach(JToken tok in ((JArray) jsonApp["zwcad_plugins"]))
+            foreach(JToken tok in (JArray)jsonApp["zwcad_plugins"])
             {
                 var plugin = tok as JObject;
                 if(plugin == null || new String[] { "name", "dll" }.Any(x => !plugin.ContainsKey(x))) continue;
