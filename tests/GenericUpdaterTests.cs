@@ -74,7 +74,7 @@ namespace Security.Tests
         [Fact]
         public void OfficeTemplateLocationsAreReadConfiguredAndTrusted()
         {
-            Registry.CurrentUser.DeleteSubKey(@"Software\Microsoft\Office", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office", false);
             Assert.Empty(GetOfficeTemplateLocations(true, true));
             var personal = NewDir();
             RegistryHelper.GetRegistryKey("Software/Microsoft/Office/98.0/Excel/Options", true).SetValue("PersonalTemplates", personal);
